@@ -1,0 +1,9 @@
+using Zennovik.Core.Domain.Enums;
+
+namespace Zennovik.Core.Api.Services.OAuth
+{
+    public interface IOAuthProviderFactory
+    {
+        IOAuthProvider Create(StorageProvider provider);
+    }
+}

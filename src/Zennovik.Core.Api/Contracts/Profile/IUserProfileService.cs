@@ -1,0 +1,7 @@
+namespace Zennovik.Core.Api.Services.Profile
+{
+    public interface IUserProfileService
+    {
+        Task<string?> GetUserEmailAsync();
+    }
+}

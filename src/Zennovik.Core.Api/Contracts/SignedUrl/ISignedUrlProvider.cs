@@ -1,0 +1,7 @@
+namespace Zennovik.Core.Api.Services.SignedUrl
+{
+    public interface ISignedUrlProvider
+    {
+        Task<string> GenerateUploadUrl(string fileName, string contentType, string? folderId = null, int minutes = 30);
+    }
+}

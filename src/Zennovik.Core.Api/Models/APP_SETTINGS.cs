@@ -1,0 +1,6 @@
+namespace Zennovik.Core.Api.Models
+{
+    public class APP_SETTINGS
+    {
+    }
+}

@@ -1,0 +1,47 @@
+using MassTransit;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
+using Zennovik.Core.Business.DataAccess;
+using Zennovik.Core.Domain.Interfaces;
+
+namespace Zennovik.Core.Api.Services;
+
+public class SeedAppGuardData : IHostedService
+{
+    private readonly IConfiguration _configuration;
+    private readonly BaseDbContext _dbContext;
+    private readonly IProjectMetadata _metadata;
+    private readonly ISendEndpointProvider _endpointProvider;
+    private readonly ILogger<SeedAppGuardData> _logger;
+
+    public SeedAppGuardData(
+        IConfiguration configuration,
+        BaseDbContext dbContext,
+        IProjectMetadata metadata,
+        ISendEndpointProvider endpointProvider,
+        ILogger<SeedAppGuardData> logger)
+    {
+        _configuration = configuration;
+        _dbContext = dbContext;
+        _metadata = metadata;
+        _endpointProvider = endpointProvider;
+        _logger = logger;
+    }
+    public async Task StartAsync(CancellationToken cancellationToken)
+    {
+        try
+        {
+            _logger.LogInformation("Seed background process initiated...");
+            await _dbContext.SeedSecurityData(_configuration, _metadata.Name, _endpointProvider, publish: _metadata.PublishAppGuardData);
+            _logger.LogInformation("Seed background process Completed...");
+        }
+        catch (Exception e)
+        {
+            _logger.LogError(e, "Seed background process crashed");
+            throw;
+        }
+    }
+
+    public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+}

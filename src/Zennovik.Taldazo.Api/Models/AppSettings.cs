@@ -1,0 +1,7 @@
+namespace Zennovik.Core.Api.Models
+{
+    public class AppSettings
+    {
+        public AppSettings(){ }
+        }
+    }
