@@ -507,7 +507,7 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
         }
     }
 
-    [HttpPost("collection")]
+    [HttpPut("collection")]
     public virtual async Task<IActionResult> PutCollection(
         [FromBody] IEnumerable<TPatchModel> modelCollection)
     {
@@ -544,7 +544,7 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
         }
     }
 
-    [HttpPost("collection")]
+    [HttpPatch("collection")]
     public virtual async Task<IActionResult> PatchCollection(
         [FromBody] IEnumerable<TPatchModel> modelCollection)
     {

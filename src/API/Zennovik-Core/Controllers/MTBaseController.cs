@@ -60,7 +60,7 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
         // auto generate the id if the model does not contain it
         if (model.Id == Guid.Empty) model.Id = NewId.NextSequentialGuid();
 
-        var entity = _mapper.Map<TEntity>(model);
+        var entity = Mapper.Map<TEntity>(model);
 
         var ctype = typeof(TCommonEntity);
         var dtype = typeof(TEntity);
@@ -86,7 +86,7 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
     protected virtual Task<DatabaseSync> ConfigurePut(TPutModel model)
     {
         var ctype = typeof(TCommonEntity);
-        var entity = _mapper.Map(model, _repository.GetById(model.Id)!);
+        var entity = Mapper.Map(model, Repository.GetById(model.Id)!);
         var dbSyncEntity = new DatabaseSync()
         {
             CorrelationId = model.Id,
@@ -105,7 +105,7 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
     protected virtual Task<DatabaseSync> ConfigurePatch(Guid id, TPatchModel model)
     {
         var ctype = typeof(TCommonEntity);
-        var entity = _mapper.Map(model, _repository.GetById(model.Id)!);
+        var entity = Mapper.Map(model, Repository.GetById(model.Id)!);
         var dbSyncEntity = new DatabaseSync()
         {
             CorrelationId = model.Id,
@@ -177,7 +177,7 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, $"Insert operation is failed for entity:{nameof(TEntity)} and model: {nameof(TPutModel)}");
+            Logger.LogError(ex, $"Insert operation is failed for entity:{nameof(TEntity)} and model: {nameof(TPutModel)}");
             return BadRequest(ex);
         }
     }
@@ -215,7 +215,7 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, $"Insert operation is failed for entity:{nameof(TEntity)} and model: {nameof(TPutModel)}");
+            Logger.LogError(ex, $"Insert operation is failed for entity:{nameof(TEntity)} and model: {nameof(TPutModel)}");
             return BadRequest(ex);
         }
     }
@@ -245,7 +245,7 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, $"Update operation is failed for entity:{nameof(TEntity)} and model: {nameof(TPutModel)}");
+            Logger.LogError(ex, $"Update operation is failed for entity:{nameof(TEntity)} and model: {nameof(TPutModel)}");
             return BadRequest(ex);
         }
     }
@@ -275,7 +275,7 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, $"Patch operation is failed for entity:{nameof(TEntity)} and model: {nameof(TPutModel)}");
+            Logger.LogError(ex, $"Patch operation is failed for entity:{nameof(TEntity)} and model: {nameof(TPutModel)}");
             return BadRequest(ex);
         }
     }
@@ -304,7 +304,7 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, $"Delete operation is failed for entity:{nameof(TEntity)} and model: {nameof(TPutModel)}");
+            Logger.LogError(ex, $"Delete operation is failed for entity:{nameof(TEntity)} and model: {nameof(TPutModel)}");
             return BadRequest(ex);
         }
     }
@@ -321,7 +321,7 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
         // auto generate the id if the model does not contain it
         if (model.Id == Guid.Empty) model.Id = NewId.NextSequentialGuid();
 
-        var entity = _mapper.Map<TEntity>(model);
+        var entity = Mapper.Map<TEntity>(model);
 
         var dbSyncEntity = new DatabaseSync()
         {
@@ -363,7 +363,7 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
         }
         catch (Exception ex)
         {
-            _logger.LogError(ex, $"Patch entity operation is failed for entity:{nameof(TEntity)} and model: {nameof(BaseTrackerModel)}");
+            Logger.LogError(ex, $"Patch entity operation is failed for entity:{nameof(TEntity)} and model: {nameof(BaseTrackerModel)}");
             return BadRequest(ex);
         }
     }

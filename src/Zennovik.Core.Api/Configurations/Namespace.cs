@@ -1,0 +1,1 @@
+namespace Zennovik.Core.Api.Configurations { }
