@@ -314,12 +314,13 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
             }
 
             var entity = Repository.GetById(model.Id);
+            var old = entity.CopyProperties<MainBaseEntityModel>();
 
             var mappedEntity = Mapper.Map(model, entity);
 
             await Repository.UpdateAsync(mappedEntity);
 
-            if (model is IMainBaseEntity m1 && entity is IMainBaseEntity m)
+            if (model is IMainBaseEntity m1 && old is IMainBaseEntity m)
             {
                 if (m1.Name != m.Name || m1.Title != m.Title)
                 {
@@ -434,7 +435,7 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
             IRawSqlService sqlService = Provider.GetService<IRawSqlService>();
             var dbContext = Provider.GetService<BaseDbContext>();
             var tableName = dbContext.GetTableName(typeof(TEntity));
-            return Ok();
+            return Ok(await sqlService.QueryFirstOrDefaultAsync<object>($"select cast({aggregationFunction}(\"{targetModelField}\") as {fieldType}) from \"{tableName}\""));
         }
         catch (Exception ex)
         {
