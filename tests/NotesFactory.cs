@@ -1,4 +1,5 @@
 using System.Collections.Concurrent;
+using System.Net;
 using System.Text;
 using MassTransit;
 using Microsoft.AspNetCore.Hosting;
@@ -10,6 +11,7 @@ using Microsoft.Extensions.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using Zennovik.Core.Domain.Entities.StateManagement;
 using Zennovik.Example;
 
 namespace Zennovik.Core.Tests;
@@ -51,6 +53,17 @@ public class NotesFactory : WebApplicationFactory<Program>, IPublishObserver
 
     public Task PublishFault<T>(PublishContext<T> context, Exception exception) where T : class => Task.CompletedTask;
 
+    /// <summary>Adds a row to "Actions"</summary>
+    public async Task<Guid> AddAction(string extendedData)
+    {
+        using var scope = Services.CreateScope();
+        var context = scope.ServiceProvider.GetRequiredService<NotesContext>();
+        var action = new ActionCommon { Id = Guid.NewGuid(), Name = "action", NameLingoKey = 1, ExtendedData = extendedData };
+        context.Actions.Add(action);
+        await context.SaveChangesAsync();
+        return action.Id;
+    }
+
     public static StringContent Json(object body) => new(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json");
 
     public static async Task<JToken> Read(HttpResponseMessage response) => JToken.Parse(await response.Content.ReadAsStringAsync());
@@ -66,6 +79,21 @@ public class NotesFactory : WebApplicationFactory<Program>, IPublishObserver
         }
         return value;
     }
+}
+
+/// <summary>Calls of api/notes that the tests share</summary>
+public static class NotesApi
+{
+    public static string Unique(string name) => $"{name}-{Guid.NewGuid():N}";
+
+    /// <summary>Posts a note and reads it back by its unique name</summary>
+    public static async Task<JToken> Create(this HttpClient client, object note, string name)
+    {
+        Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("api/notes", NotesFactory.Json(note))).StatusCode);
+        return (await NotesFactory.Read(await client.GetAsync($"api/notes/textsearch?name={name}"))).Single();
+    }
+
+    public static async Task<JToken> GetNote(this HttpClient client, object id) => await NotesFactory.Read(await client.GetAsync($"api/notes/{id}"));
 }
 
 [CollectionDefinition("notes")]
