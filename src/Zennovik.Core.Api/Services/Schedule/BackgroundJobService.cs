@@ -28,28 +28,26 @@ public class BackgroundJobService : IBackgroundJobService
         return Schedule<TJob>(trigger, jobData, identity);
     }
 
-    public async Task<bool> PauseJob(string jobName, string? jobGroup = null)
-    {
-        var scheduler = await _schedulerFactory.GetScheduler();
-        var key = new JobKey(jobName, jobGroup ?? JobKey.DefaultGroup);
-        if (!await scheduler.Exists(key)) return false;
-        await scheduler.PauseJob(key);
-        return true;
-    }
+    public Task<bool> PauseJob(string jobName, string? jobGroup = null) =>
+        OnExistingJob(jobName, jobGroup, async (scheduler, key) => await scheduler.PauseJob(key));
 
-    public async Task<bool> ResumeJob(string jobName, string? jobGroup = null)
-    {
-        var scheduler = await _schedulerFactory.GetScheduler();
-        var key = new JobKey(jobName, jobGroup ?? JobKey.DefaultGroup);
-        if (!await scheduler.Exists(key)) return false;
-        await scheduler.ResumeJob(key);
-        return true;
-    }
+    public Task<bool> ResumeJob(string jobName, string? jobGroup = null) =>
+        OnExistingJob(jobName, jobGroup, async (scheduler, key) => await scheduler.ResumeJob(key));
 
     public async Task<bool> RemoveJob(string jobName, string? jobGroup = null)
     {
         var scheduler = await _schedulerFactory.GetScheduler();
         return await scheduler.DeleteJob(new JobKey(jobName, jobGroup ?? JobKey.DefaultGroup));
+    }
+
+    /// <summary>Acts on the job when it exists; false when it does not</summary>
+    private async Task<bool> OnExistingJob(string jobName, string? jobGroup, Func<IScheduler, JobKey, Task> action)
+    {
+        var scheduler = await _schedulerFactory.GetScheduler();
+        var key = new JobKey(jobName, jobGroup ?? JobKey.DefaultGroup);
+        if (!await scheduler.Exists(key)) return false;
+        await action(scheduler, key);
+        return true;
     }
 
     private async Task Schedule<TJob>(TriggerBuilder<TJob> trigger, object? jobData, string? identity) where TJob : IJob
