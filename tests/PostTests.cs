@@ -49,7 +49,7 @@ public class PostTests
     public async Task PostWithActionRunsItsQuery()
     {
         var name = Unique("action");
-        var actionId = await _factory.AddAction("{\"Query\":\"insert into \\\"AppSettings\\\" (\\\"Key\\\", \\\"Value\\\") values (@Name, @Title)\",\"FilterList\":[\"Name\",\"Title\"]}");
+        var actionId = await _factory.AddAction("{\"Query\":\"insert into \\\"AppSettings\\\" (\\\"Key\\\", \\\"Value\\\") select \\\"Name\\\", @Title from \\\"Notes\\\" where \\\"Id\\\" = @Id\",\"FilterList\":[\"Id\",\"Title\"]}");
 
         await _client.Create(new { Name = name, Title = "written by the action", ActionId = actionId }, name);
 
