@@ -31,6 +31,7 @@ using Zennovik.Core.Domain.Models;
 using Zennovik.Core.Domain.Models.Core;
 using Zennovik.Core.Domain.Models.Google;
 using System.Linq.Expressions;
+using System.Text.RegularExpressions;
 
 namespace Zennovik.Core.Api.Controllers;
 
@@ -122,6 +123,7 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
                 if (ip.ProposerId != null)
                 {
                     parameter += $"{seprator}ProposerId eq {ip.ProposerId}";
+                    seprator = " and ";
                 }
             }
 
@@ -238,12 +240,13 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
 
         try
         {
+            IMessage status;
             if (model is IApprobationBase { IsRequisite: true })
             {
                 StateMachineStatus state = await ProcessIsRequisite(model);
                 if (state.IsSuccessfullyCompleted)
                 {
-                    await PostData(model, addJob);
+                    status = await PostData(model, addJob);
                 }
                 else
                 {
@@ -252,7 +255,12 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
             }
             else
             {
-                await PostData(model, addJob);
+                status = await PostData(model, addJob);
+            }
+
+            if (!status.IsSuccessfullyCompleted)
+            {
+                return BadRequest(status);
             }
 
             await this.PublishJsonStore(model, DBOperationType.Create);
@@ -435,6 +443,10 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
             IRawSqlService sqlService = Provider.GetService<IRawSqlService>();
             var dbContext = Provider.GetService<BaseDbContext>();
             var tableName = dbContext.GetTableName(typeof(TEntity));
+            if (!Regex.IsMatch(aggregationFunction, @"^\w+$") || !Regex.IsMatch(targetModelField, @"^\w+$") || !Regex.IsMatch(fieldType, @"^\w+( \w+)*(\(\d+(, ?\d+)?\))?$"))
+            {
+                throw new ArgumentException("aggregationFunction, targetModelField and fieldType must be plain names");
+            }
             return Ok(await sqlService.QueryFirstOrDefaultAsync<object>($"select cast({aggregationFunction}(\"{targetModelField}\") as {fieldType}) from \"{tableName}\""));
         }
         catch (Exception ex)
