@@ -12,10 +12,12 @@ namespace Zennovik.Core.Tests;
 [Collection("notes")]
 public class SyncTests
 {
+    private readonly NotesFactory _factory;
     private readonly HttpClient _client;
 
     public SyncTests(NotesFactory factory)
     {
+        _factory = factory;
         _client = factory.CreateClient();
     }
 
@@ -35,8 +37,10 @@ public class SyncTests
 
         await Send(HttpMethod.Put, "api/notes/dbsync", new { Id = id, Name = name, Title = "put" });
         Assert.Equal("put", (string)(await _client.GetNote(id))["title"]);
+        Assert.Contains(_factory.Published, p => p.Message is DatabaseSync { OperationType: DBOperationType.Update } s && s.CorrelationId == (Guid)id && p.RoutingKey == "Note");
 
-        await Send(HttpMethod.Patch, $"api/notes/dbsync?id={id}", new { Id = id, Name = name, Title = "patched" });
+        // the id of the query names the note; the body carries none
+        await Send(HttpMethod.Patch, $"api/notes/dbsync?id={id}", new { Name = name, Title = "patched" });
         Assert.Equal("patched", (string)(await _client.GetNote(id))["title"]);
 
         await Send(HttpMethod.Delete, $"api/notes/dbsync?id={id}");

@@ -95,7 +95,8 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
             OperationType = DBOperationType.Update,
             ObjectType = typeof(TEntity).AssemblyQualifiedNameWithNoVersion(),
             AltObjectType = ctype.AssemblyQualifiedNameWithNoVersion(),
-            ResponseRequired = true
+            ResponseRequired = true,
+            RoutingKey = RoutingKey
         };
         var syncInfo = GetDefaultSyncInfo(ctype);
         dbSyncEntity.ExecuteNext.Add(syncInfo);
@@ -105,6 +106,7 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
     protected virtual Task<DatabaseSync> ConfigurePatch(Guid id, TPatchModel model)
     {
         var ctype = typeof(TCommonEntity);
+        if (id != Guid.Empty) model.Id = id;
         var entity = Mapper.Map(model, Repository.GetById(model.Id)!);
         var dbSyncEntity = new DatabaseSync()
         {
