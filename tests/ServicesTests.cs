@@ -36,12 +36,15 @@ public class ServicesTests
 
         settings.SetValue("view", new NoteView { Name = "stored" });
         Assert.Equal("stored", settings.GetValue<NoteView>("view").Name);
+        settings.SetValue("view", new NoteView { Name = "replaced" });
+        Assert.Equal("replaced", settings.GetValue<NoteView>("view").Name);
         Assert.Equal("Zennovik.Example.NoteView, Zennovik.Example", (await table.SingleAsync(s => s.Key == "view")).Type);
 
         await table.Where(s => s.Key == "greeting").ExecuteUpdateAsync(s => s.SetProperty(x => x.Value, "changed"));
         Assert.Equal(("hi", "changed"), (settings.GetString("greeting"), settings.GetString("greeting", forceRefresh: true)));
+        await table.Where(s => s.Key == "view").ExecuteUpdateAsync(s => s.SetProperty(x => x.Value, "{\"Name\":\"reloaded\"}"));
         await settings.ReLoadAsync();
-        Assert.Equal("changed", settings["greeting"]);
+        Assert.Equal(("changed", "reloaded"), (settings["greeting"], settings.GetValue<NoteView>("view").Name));
     }
 
     [Fact]

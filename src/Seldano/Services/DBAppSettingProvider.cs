@@ -52,6 +52,7 @@ namespace Zennovik.Core.Api.Services
                     _cache = await context.AppSettings.ToDictionaryAsync(
                     e => e.Key,
                     e => e.Value);
+                    _objectCache.Clear();
                 }
             }
             finally
@@ -126,6 +127,7 @@ namespace Zennovik.Core.Api.Services
                     context.Update(setting);
                 }
                 _cache[key] = setting.Value;
+                _objectCache.Remove(key);
                 context.SaveChanges();
             }
         }
