@@ -13,14 +13,14 @@ public class SeedData : IHostedService
     private readonly BaseDbContext _dbContext;
     private readonly IProjectMetadata _metadata;
     private readonly ISendEndpointProvider _endpointProvider;
-    private readonly ILogger<SeedAppGuardData> _logger;
+    private readonly ILogger<SeedData> _logger;
 
     public SeedData(
         IConfiguration configuration,
         BaseDbContext dbContext,
         IProjectMetadata metadata,
         ISendEndpointProvider endpointProvider,
-        ILogger<SeedAppGuardData> logger)
+        ILogger<SeedData> logger)
     {
         _configuration = configuration;
         _dbContext = dbContext;
