@@ -1,10 +1,8 @@
-global using Validator = Zennovik.Core.Common.Validate;
-
 using System.Runtime.CompilerServices;
 
 namespace Zennovik.Core.Common
 {
-    /// <summary>Argument checks; the name Validator points at this class too</summary>
+    /// <summary>Argument checks</summary>
     public static class Validate
     {
         public static bool IsNullOrEmpty(string value) => string.IsNullOrEmpty(value);

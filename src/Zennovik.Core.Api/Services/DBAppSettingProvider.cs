@@ -79,7 +79,7 @@ namespace Zennovik.Core.Api.Services
         }
         public T GetValue<T>(string key, bool forceRefresh = false)
         {
-            Validator.ThrowIfNull(key);
+            Validate.ThrowIfNull(key);
             string value = string.Empty;
             if (forceRefresh)
             {
@@ -139,9 +139,9 @@ namespace Zennovik.Core.Api.Services
 
         public void SetValue<T>(string key, T value, string descriptions = null)
         {
-            Validator.ThrowIfNull(key);
-            Validator.ThrowIfNull(value);
-            Set(key, ((object)value).Serialize(ReferenceLoopHandling.Ignore, true), descriptions, value.GetType().AssemblyQualifiedNameWithNoVersion());
+            Validate.ThrowIfNull(key);
+            Validate.ThrowIfNull(value);
+            Set(key, value.Serialize(ReferenceLoopHandling.Ignore, true), descriptions, value.GetType().AssemblyQualifiedNameWithNoVersion());
         }
 
         public void SetValue(IAppSetting setting)
