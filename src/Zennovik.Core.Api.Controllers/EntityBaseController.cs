@@ -42,7 +42,6 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
     where TPutModel : IKey
     where TPatchModel : IKey
 {
-    private readonly IServiceProvider serviceProvider;
     protected readonly IRepository<TEntity> Repository;
     protected readonly IPublishEndpoint Publish;
     protected readonly IHttpClientFactory Http;
@@ -54,11 +53,10 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
     protected EntityBaseController(IRepository<TEntity> repository, ILogger<TEntity> logger, IMapper mapper,
         IProjectMetadata metadata, IPublishEndpoint publish, IHttpClientFactory http, IServiceProvider provider)
     {
-        serviceProvider = provider;
         this.Repository = repository;
         this.Publish = publish;
         this.Http = http;
-        Provider = serviceProvider;
+        Provider = provider;
         Logger = logger;
         Mapper = mapper;
         Metadata = metadata;
@@ -95,44 +93,44 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
             Guid? correlationId = null;
             Guid? trackingNumber = null;
 
-            Guid? aid = null, eid = null;
+            Guid? activityId = null, eventId = null;
             var parameter = string.Empty;
-            string seprator = "";
+            string separator = "";
             var expand = string.Empty;
 
-            if (model is IMassTransitRoute id)
+            if (model is IMassTransitRoute route)
             {
-                eid = id.EventId;
-                if (id.ActivityId != null)
+                eventId = route.EventId;
+                if (route.ActivityId != null)
                 {
-                    aid = id.ActivityId;
-                    parameter += $"{seprator}(ParentActivityId eq {id.ActivityId} or ActivityId eq {id.ActivityId})";
-                    seprator = " and ";
+                    activityId = route.ActivityId;
+                    parameter += $"{separator}(ParentActivityId eq {route.ActivityId} or ActivityId eq {route.ActivityId})";
+                    separator = " and ";
                 }
             }
 
-            if (model is IProposerConsentPath ip)
+            if (model is IProposerConsentPath proposer)
             {
-                if (ip.ProposerConsentId != null)
+                if (proposer.ProposerConsentId != null)
                 {
-                    parameter += $"{seprator}ProposerConsentId eq {ip.ProposerConsentId}";
-                    seprator = " and ";
+                    parameter += $"{separator}ProposerConsentId eq {proposer.ProposerConsentId}";
+                    separator = " and ";
                     expand = "ConditionConsent";
                 }
 
-                if (ip.ProposerId != null)
+                if (proposer.ProposerId != null)
                 {
-                    parameter += $"{seprator}ProposerId eq {ip.ProposerId}";
-                    seprator = " and ";
+                    parameter += $"{separator}ProposerId eq {proposer.ProposerId}";
+                    separator = " and ";
                 }
             }
 
-            if (model is MainSubCategoryBaseEntity isc)
+            if (model is MainSubCategoryBaseEntity subCategory)
             {
-                if (isc.SubCategoryId != null)
+                if (subCategory.SubCategoryId != null)
                 {
-                    parameter += $"{seprator}SubCategoryId eq {isc.SubCategoryId}";
-                    seprator = " and ";
+                    parameter += $"{separator}SubCategoryId eq {subCategory.SubCategoryId}";
+                    separator = " and ";
                 }
             }
 
@@ -149,16 +147,16 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
                 throw new Exception(Message.Message);
             }
 
-            var httpFactory = Http.CreateClient("statem");
+            var statemClient = Http.CreateClient("statem");
             var resource = $"ActivityVariable?$filter={parameter}&$expand={expand}";
-            var variables = await httpFactory.GetFromJsonAsync<List<ActivityVariableCommonDto>>(resource);
+            var variables = await statemClient.GetFromJsonAsync<List<ActivityVariableCommonDto>>(resource);
             RequisiteInitializeModel requisiteInitializeModel = new()
             {
-                ActivityId = aid!.Value,
-                EventId = eid!.Value,
+                ActivityId = activityId!.Value,
+                EventId = eventId!.Value,
                 CorrelationId = (Guid)correlationId,
                 TrackingNumber = trackingNumber,
-                ModelType = (typeof(TPostModel)).AssemblyQualifiedNameWithNoVersion(),
+                ModelType = typeof(TPostModel).AssemblyQualifiedNameWithNoVersion(),
                 EntityType = typeof(TEntity).AssemblyQualifiedNameWithNoVersion(),
                 ModelData = model.Serialize(),
                 Variables = variables,
@@ -184,7 +182,7 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
 
         if (addJob)
         {
-            var httpFactory = Http.CreateClient("statem");
+            var statemClient = Http.CreateClient("statem");
 
             JobCommonModel jobModel = model.CopyProperties<JobCommonModel>();
 
@@ -197,7 +195,7 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
             }
 
             var resource = $"Activity?$filter=Id eq {jobModel.ActivityId}";
-            List<ActivityCommonDto>? result = await httpFactory.GetFromJsonAsync<List<ActivityCommonDto>>(resource);
+            List<ActivityCommonDto>? result = await statemClient.GetFromJsonAsync<List<ActivityCommonDto>>(resource);
             jobModel.SetActivityProperties(result.FirstOrDefault());
             jobModel.IsMainEntity = true;
             jobModel.TemplateId = jobModel.EventId;
@@ -207,19 +205,19 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
             jsonStore.MappingType = MappingType.Job;
             await Publish.Publish(jsonStore, c => c.SetRoutingKey(30200.ToString()));
 
-            if (model is ITransitRoute { CorrelationId: not null } f)
+            if (model is ITransitRoute { CorrelationId: not null })
             {
                 var instanceService = Provider.GetService<IRequestClient<IInitializeJob>>();
                 InitializeJobModel request = jobModel.CopyProperties<InitializeJobModel>();
                 request.AddJob = false;
-                Response<RequestStatus> response = await instanceService.GetResponse<RequestStatus>((IInitializeJob)request);
+                Response<RequestStatus> response = await instanceService.GetResponse<RequestStatus>(request);
                 return response.Message;
             }
         }
 
         await TranslateEntity(entity);
 
-        if (entity is IMassTransitRoute { ActionId: not null } id)
+        if (entity is IMassTransitRoute { ActionId: not null })
         {
             await ExecuteAction(entity.ToJsonFetch());
         }
@@ -293,13 +291,13 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
         var jobService = Provider.GetService<IBackgroundJobService>();
         var lingoSettings = Provider.GetService<LingoSettings>();
 
-        MainBaseEntityModel? exp = entity.CopyProperties<MainBaseEntityModel>();
+        MainBaseEntityModel? model = entity.CopyProperties<MainBaseEntityModel>();
         if (entity is IMainBaseEntity e &&
             !(e is { NameLingoKey: <= 0, TitleLingoKey: <= 0 } && Validate.IsNullOrEmpty(e.Name) && Validate.IsNullOrEmpty(e.Title)))
         {
             var input = new Dictionary<string, object>
             {
-                ["Entity"] = await exp.SerializeAsync(), ["EntityType"] = typeof(TEntity).AssemblyQualifiedNameWithNoVersion(), ["Project"] = lingoSettings.LingoProjectName
+                ["Entity"] = await model.SerializeAsync(), ["EntityType"] = typeof(TEntity).AssemblyQualifiedNameWithNoVersion(), ["Project"] = lingoSettings.LingoProjectName
             };
             await jobService.EnqueueJob<LingoTranslationJob>(input);
         }
@@ -328,9 +326,9 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
 
             await Repository.UpdateAsync(mappedEntity);
 
-            if (model is IMainBaseEntity m1 && old is IMainBaseEntity m)
+            if (model is IMainBaseEntity updated && old is IMainBaseEntity previous)
             {
-                if (m1.Name != m.Name || m1.Title != m.Title)
+                if (updated.Name != previous.Name || updated.Title != previous.Title)
                 {
                     await TranslateEntity(entity);
                 }
@@ -357,9 +355,9 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
                 return BadRequest(SerializedModelState);
             }
 
-            if (!model.TryGetValue("Id", out object l))
+            if (!model.TryGetValue("Id", out object id))
             {
-                model.TryGetValue("id", out l);
+                model.TryGetValue("id", out id);
             }
 
             if (!model.TryGetValue("ConsentKey", out object consentKey))
@@ -367,14 +365,14 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
                 model.TryGetValue("consentKey", out consentKey);
             }
 
-            if (l == null || consentKey == null)
+            if (id == null || consentKey == null)
             {
                 Message.IsSuccessfullyCompleted = false;
                 Message.Message = "Id and ConsentKey properties are missing.";
                 return BadRequest(Message);
             }
 
-            var entity = await Repository.GetByIdAsync(l.ToString().ConvertToGuid());
+            var entity = await Repository.GetByIdAsync(id.ToString().ConvertToGuid());
 
             if (entity == null)
             {
@@ -392,7 +390,7 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
                 await TranslateEntity(entity);
             }
 
-            if (model.TryGetValue("IsBroadcast", out object m) && (bool)m)
+            if (model.TryGetValue("IsBroadcast", out object isBroadcast) && (bool)isBroadcast)
             {
                 var data = ObjectMapper.ToJsonStoreObject<TEntity>(model);
                 data.OperationType = DBOperationType.Patch;
@@ -459,22 +457,22 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
     [HttpPost("query")]
     public virtual async Task<IActionResult> ExecuteQuery([FromBody] Dictionary<string, object> model)
     {
-        IRawSqlService sqlService = serviceProvider.GetService<IRawSqlService>();
+        IRawSqlService sqlService = Provider.GetService<IRawSqlService>();
 
         if (model.TryGetValue("ActionId", out Guid actionId))
         {
-            var exp = await sqlService.QueryFirstOrDefaultAsync<ActionCommon>("select * from \"Actions\" where \"Id\" = @Id", new { Id = actionId });
-            Validate.ThrowIfNull(exp, "action");
-            Validate.ThrowIfNull(exp.NameLingoKey, "action");
+            var action = await sqlService.QueryFirstOrDefaultAsync<ActionCommon>("select * from \"Actions\" where \"Id\" = @Id", new { Id = actionId });
+            Validate.ThrowIfNull(action, "action");
+            Validate.ThrowIfNull(action.NameLingoKey, "action");
 
-            if (string.IsNullOrEmpty(exp.ExtendedData) || !exp.NameLingoKey.HasValue)
+            if (string.IsNullOrEmpty(action.ExtendedData) || !action.NameLingoKey.HasValue)
             {
                 Message.ToError();
                 Message.Message = $"ExtendedData is a required field. ExtendedData is null for action id: {actionId}";
                 return BadRequest(Message);
             }
 
-            var queryModel = exp.ExtendedData.Deserialize<SqlQueryModel>();
+            var queryModel = action.ExtendedData.Deserialize<SqlQueryModel>();
             var resultSet = await sqlService.QueryAsync<dynamic>(queryModel.Query, queryModel.FilterList.ToDynamicParameters(model));
             return Ok(resultSet);
         }
@@ -495,7 +493,6 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
 
         try
         {
-            var tasks = new List<Task<int>>();
             var newEntities = new List<TEntity>();
 
 
@@ -506,7 +503,6 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
 
             await Repository.InsertAsync(newEntities);
 
-            await Task.WhenAll(tasks);
             MessageStatus messageStatus = new()
             {
                 IsSuccessfullyCompleted = true, Message = "Data is saved successfully"
@@ -531,7 +527,6 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
 
         try
         {
-            var tasks = new List<Task<int>>();
             var updatedEntities = new List<TEntity>();
 
 
@@ -543,7 +538,6 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
 
             await Repository.UpdateAsync(updatedEntities);
 
-            await Task.WhenAll(tasks);
             MessageStatus messageStatus = new()
             {
                 IsSuccessfullyCompleted = true, Message = "Data is saved successfully"
@@ -568,7 +562,6 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
 
         try
         {
-            var tasks = new List<Task<int>>();
             var updatedEntities = new List<TEntity>();
 
 
@@ -580,7 +573,6 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
 
             await Repository.UpdateAsync(updatedEntities);
 
-            await Task.WhenAll(tasks);
             MessageStatus messageStatus = new()
             {
                 IsSuccessfullyCompleted = true, Message = "Data is saved successfully"
@@ -605,23 +597,23 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
 
             foreach (Dictionary<string, object> item in model)
             {
-                if (item.TryGetValue("TransactionId", out object id) && item.TryGetValue("ContractApiKeys", out object k) &&
+                if (item.TryGetValue("TransactionId", out object id) && item.TryGetValue("ContractApiKeys", out object keys) &&
                     item.TryGetValue("ProjectInformation", out object proj))
                 {
                     var transactionId = id.ToString().ConvertToGuid();
-                    var mappingKeys = k.ToString().Deserialize<SortedSet<int>>();
+                    var mappingKeys = keys.ToString().Deserialize<SortedSet<int>>();
                     var entity = await dbSet.FirstOrDefaultAsync(f => f.Id == transactionId);
                     var objList = new ArrayList();
 
-                    foreach (int item1 in mappingKeys)
+                    foreach (int contractApiKey in mappingKeys)
                     {
-                        ContractMetaData metaData = svc[item1];
-                        ContractBase model1 = (ContractBase)Activator.CreateInstance(metaData.ContractModel);
-                        model1.ContractApiKey = item1;
-                        model1.TransactionId = transactionId;
-                        item["ContractApiKey"] = item1;
-                        model1.ProjectInformation = proj.ToString().Deserialize<HashSet<ProjectInformation>>();
-                        object response = await svc.GetModelAsync<object>(item, model1);
+                        ContractMetaData metaData = svc[contractApiKey];
+                        ContractBase contract = (ContractBase)Activator.CreateInstance(metaData.ContractModel);
+                        contract.ContractApiKey = contractApiKey;
+                        contract.TransactionId = transactionId;
+                        item["ContractApiKey"] = contractApiKey;
+                        contract.ProjectInformation = proj.ToString().Deserialize<HashSet<ProjectInformation>>();
+                        object response = await svc.GetModelAsync<object>(item, contract);
                         objList.Add(response);
 
                         if (entity != null)
@@ -638,9 +630,9 @@ public abstract class EntityBaseController<TEntity, TCommonEntity, TPostModel, T
 
                     await Task.Run(() =>
                     {
-                        foreach (object item1 in objList)
+                        foreach (object message in objList)
                         {
-                            svc.PublishMessage(item1);
+                            svc.PublishMessage(message);
                         }
                     });
                 }
