@@ -136,7 +136,7 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
             DbEntityType = typeof(TEntity).AssemblyQualifiedNameWithNoVersion(),
             Entity = id.ToJson(),
             OperationType = DBOperationType.Delete,
-            ObjectType = typeof(System.Guid).AssemblyQualifiedNameWithNoVersion(),
+            ObjectType = typeof(Guid).AssemblyQualifiedNameWithNoVersion(),
             AltObjectType = ctype.AssemblyQualifiedNameWithNoVersion(),
             ResponseRequired = true,
             RoutingKey = RoutingKey
@@ -190,17 +190,17 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
         {
             if (!ModelState.IsValid) return BadRequest(SerializedModelState);
 
-            var entity = await ConfigurePost(model);
+            var dbSyncEntity = await ConfigurePost(model);
 
 
-            var response = await RequestClient.GetResponse<IDataBaseSyncStatus>(entity, ctx =>
+            var response = await RequestClient.GetResponse<IDataBaseSyncStatus>(dbSyncEntity, ctx =>
             {
                 ctx.UseExecute(x => 
                 {
-                    if(!string.IsNullOrEmpty(entity.RoutingKey)) 
-                        x.SetRoutingKey(entity.RoutingKey);
-                    if(!string.IsNullOrEmpty(entity.Uri))
-                       x.DestinationAddress = new Uri(entity.Uri);
+                    if(!string.IsNullOrEmpty(dbSyncEntity.RoutingKey)) 
+                        x.SetRoutingKey(dbSyncEntity.RoutingKey);
+                    if(!string.IsNullOrEmpty(dbSyncEntity.Uri))
+                       x.DestinationAddress = new Uri(dbSyncEntity.Uri);
                 });
             });
 
@@ -228,17 +228,17 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
         try
         {
             if (!ModelState.IsValid) return BadRequest(SerializedModelState);
-            var entity = await ConfigurePut(model);
+            var dbSyncEntity = await ConfigurePut(model);
 
             Response<IDataBaseSyncStatus> response;
 
-            if (!string.IsNullOrEmpty(entity.RoutingKey))
-                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(entity, ctx =>
+            if (!string.IsNullOrEmpty(dbSyncEntity.RoutingKey))
+                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(dbSyncEntity, ctx =>
                         {
-                            ctx.UseExecute(x => x.SetRoutingKey(entity.RoutingKey));
+                            ctx.UseExecute(x => x.SetRoutingKey(dbSyncEntity.RoutingKey));
                         });
             else
-                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(entity);
+                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(dbSyncEntity);
 
 
             return response.Message.IsSuccessfullyCompleted && response.Message.StatusCode == OperationStatusCode.OK
@@ -258,17 +258,17 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
         try
         {
             if (!ModelState.IsValid) return BadRequest(SerializedModelState);
-            var entity = await ConfigurePatch(id, model);
+            var dbSyncEntity = await ConfigurePatch(id, model);
 
             Response<IDataBaseSyncStatus> response;
 
-            if (!string.IsNullOrEmpty(entity.RoutingKey))
-                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(entity, ctx =>
+            if (!string.IsNullOrEmpty(dbSyncEntity.RoutingKey))
+                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(dbSyncEntity, ctx =>
                         {
-                            ctx.UseExecute(x => x.SetRoutingKey(entity.RoutingKey));
+                            ctx.UseExecute(x => x.SetRoutingKey(dbSyncEntity.RoutingKey));
                         });
             else
-                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(entity);
+                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(dbSyncEntity);
 
 
             return response.Message.IsSuccessfullyCompleted && response.Message.StatusCode == OperationStatusCode.OK
@@ -287,17 +287,17 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
     {
         try
         {
-            var entity = await ConfigureDelete(id);
+            var dbSyncEntity = await ConfigureDelete(id);
 
             Response<IDataBaseSyncStatus> response;
 
-            if (!string.IsNullOrEmpty(entity.RoutingKey))
-                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(entity, ctx =>
+            if (!string.IsNullOrEmpty(dbSyncEntity.RoutingKey))
+                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(dbSyncEntity, ctx =>
                         {
-                            ctx.UseExecute(x => x.SetRoutingKey(entity.RoutingKey));
+                            ctx.UseExecute(x => x.SetRoutingKey(dbSyncEntity.RoutingKey));
                         });
             else
-                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(entity);
+                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(dbSyncEntity);
 
 
             return response.Message.IsSuccessfullyCompleted && response.Message.StatusCode == OperationStatusCode.OK
@@ -346,17 +346,17 @@ public abstract class MTBaseController<TEntity, TCommonEntity, TPostModel, TPutM
         try
         {
             if (!ModelState.IsValid) return BadRequest(SerializedModelState);
-            var entity = await ConfigureEntity(model); // auto generated meaning the entity will be mapped to the BaseEntry from DataWorker
+            var dbSyncEntity = await ConfigureEntity(model); // auto generated meaning the entity will be mapped to the BaseEntry from DataWorker
 
             Response<IDataBaseSyncStatus> response;
 
-            if (!string.IsNullOrEmpty(entity.RoutingKey))
-                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(entity, ctx =>
+            if (!string.IsNullOrEmpty(dbSyncEntity.RoutingKey))
+                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(dbSyncEntity, ctx =>
                         {
-                            ctx.UseExecute(x => x.SetRoutingKey(entity.RoutingKey));
+                            ctx.UseExecute(x => x.SetRoutingKey(dbSyncEntity.RoutingKey));
                         });
             else
-                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(entity);
+                response = await RequestClient.GetResponse<IDataBaseSyncStatus>(dbSyncEntity);
 
 
             return response.Message.IsSuccessfullyCompleted && response.Message.StatusCode == OperationStatusCode.OK
